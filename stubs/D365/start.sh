@@ -7,8 +7,8 @@ here=$(cd "$(dirname "$0")" && pwd)
 port=${D365_PORT:-8443}
 run=$here/.run
 mkdir -p "$run"
-if [ ! -f "$run/cert.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+if [ ! -f "$run/cert.pem" ]; then # a subject of its own, so that Mono never takes an earlier one's place
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/OU=D365 stand-in $(date +%s%N)" -addext subjectAltName=DNS:localhost \
     -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
 fi
 trusted=/usr/local/share/ca-certificates/d365-stand-in.crt
