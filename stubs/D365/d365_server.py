@@ -33,23 +33,15 @@ SERVICE_FIELDS = {"itemId": "ItemNumber", "configId": "ProductConfigurationId", 
 
 
 def literal(text):
-    """An OData literal: 'text' (with '' for a quote), an enum such as Ns.Type'Value', a number or a bare GUID."""
+    """The text of an OData literal: 'text' (with '' for a quote), an enum such as Ns.Type'Value', a number or a bare GUID."""
     if text.startswith("'"):
         return text[1:-1].replace("''", "'")
     enum = re.fullmatch(r"[\w.]+'([^']*)'", text)
-    if enum:
-        return enum.group(1)
-    for kind in (int, float):
-        try:
-            return kind(text)
-        except ValueError:
-            pass
-    return text
+    return enum.group(1) if enum else text
 
 
 def same(stored, wanted):
-    if stored == wanted:
-        return True
+    """Compares as text, without case, as D365 does; a missing value is empty."""
     return ("" if stored is None else str(stored)).lower() == ("" if wanted is None else str(wanted)).lower()
 
 
@@ -84,7 +76,8 @@ def handle(method, target, body):
     with LOCK:
         records = STORE.setdefault(entity, [])
         if method == "GET" and keys is None:
-            chosen = [r for r in records if matches(r, parse_filter(query.get("$filter", "")))]
+            terms = parse_filter(query.get("$filter", ""))
+            chosen = [r for r in records if matches(r, terms)]
             if "$top" in query:
                 chosen = chosen[:int(query["$top"])]
             if "$select" in query:

@@ -1,7 +1,6 @@
 // Stand-in for the Experlogix configurator's SDK: its imaging renderer. A renderer is not rebuilt here:
 // Render hands back a blank white placeholder image (a binary PPM) that Magick.NET can read.
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.IO;
 using System.Text;
 using System.Web;
@@ -10,12 +9,9 @@ namespace Experlogix.MPC.Common.Imaging
 {
     public class ImagingQuery
     {
-        public string Path { get; set; }
-        public NameValueCollection Parameters { get; set; }
-
         public static ImagingQuery FromHttpRequest(HttpRequest request)
         {
-            return new ImagingQuery { Path = request.Path, Parameters = request.QueryString };
+            return new ImagingQuery();
         }
     }
 
