@@ -803,7 +803,7 @@ namespace AxIntegratorExtension
                                             "\"DistinctProductVariant_DisplayProductNumber\": " + JsonText(productVariantNumber) + "," +    
                                             "\"Value\": " + JsonText(extAttribute.ExpPropValue) + "}";
 
-                       string uriDelete = uri + "(DistinctProductVariant_DisplayProductNumber='" + ODataText(productVariantNumber) + "',Attribute='" + System.Web.HttpUtility.UrlEncode((extAttribute.AxExtensionProp ?? string.Empty).Replace("'", "''")) + "',dataAreaId='" + ODataText(this.CompanyName) + "')";
+                       string uriDelete = uri + "(DistinctProductVariant_DisplayProductNumber='" + ODataText(productVariantNumber) + "',Attribute='" + ODataText(extAttribute.AxExtensionProp) + "',dataAreaId='" + ODataText(this.CompanyName) + "')";
                         
                         string deleteText = string.Empty;
                         string deleteErrorResponse = string.Empty;

@@ -140,7 +140,7 @@ def answer_parts(parts):
         if result is not None:
             out.append("Content-Type: application/json; odata.metadata=minimal\r\n\r\n%s\r\n" % json.dumps(result))
         else:
-            out.append("\r\n")
+            out.append("\r\n\r\n")
     out.append("--%s--\r\n" % boundary)
     return "multipart/mixed; boundary=%s" % boundary, "".join(out)
 

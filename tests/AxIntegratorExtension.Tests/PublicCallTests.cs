@@ -29,15 +29,15 @@ namespace AxIntegratorExtension.Tests
         {
             var save = new D365Save();
             string variant = "PV-" + save.Company;
-            JsonHttpClient.PostData(D365Save.Url("AGNEcoResProductAttributes"), "{\"dataAreaId\":\"" + save.Company + "\",\"DistinctProductVariant_DisplayProductNumber\":\"" + variant + "\",\"Attribute\":\"Weight\",\"Value\":\"40\"}", "Bearer test", out _);
+            JsonHttpClient.PostData(D365Save.Url("AGNEcoResProductAttributes"), "{\"dataAreaId\":\"" + save.Company + "\",\"DistinctProductVariant_DisplayProductNumber\":\"" + variant + "\",\"Attribute\":\"Edge type\",\"Value\":\"Flat\"}", "Bearer test", out _);
             save.Extension.CompanyName = save.Company;
             save.Extension.SaveProductVariantAttributes(save.Context(), variant, new List<ExtensionAttribute>
             {
-                new ExtensionAttribute("Weight", "UnitWeight") { ExpPropValue = "42" },
+                new ExtensionAttribute("Edge type", "XOPT_EDGETYPE") { ExpPropValue = "Beveled" },
                 new ExtensionAttribute("Edge #", "XOPT_EDGENUM") { ExpPropValue = "" },
             });
             var stored = save.Get("AGNEcoResProductAttributes", "DistinctProductVariant_DisplayProductNumber eq '" + variant + "'");
-            Assert.Equal(new[] { "Weight:42" }, stored.Select(r => r["Attribute"] + ":" + r["Value"]));
+            Assert.Equal(new[] { "Edge type:Beveled" }, stored.Select(r => r["Attribute"] + ":" + r["Value"]));
         }
 
         [Fact]
@@ -58,13 +58,14 @@ namespace AxIntegratorExtension.Tests
             var save = new D365Save();
             var changeset = new MultipartContent("mixed", "changeset_test");
             changeset.Add(JsonHttpClient.CreateHttpMessageContent(HttpMethod.Post, D365Save.Url("BatchTests"), 1, "{\"dataAreaId\":\"" + save.Company + "\"}"));
-            changeset.Add(JsonHttpClient.CreateHttpMessageContent(HttpMethod.Delete, D365Save.Url("BatchTests(dataAreaId='none')"), 2));
+            changeset.Add(JsonHttpClient.CreateHttpMessageContent(new HttpMethod("PATCH"), D365Save.Url("BatchTests(dataAreaId='" + save.Company + "')"), 2, "{\"Name\":\"patched\"}"));
+            changeset.Add(JsonHttpClient.CreateHttpMessageContent(HttpMethod.Delete, D365Save.Url("BatchTests(dataAreaId='none')"), 3));
             var batch = new MultipartContent("mixed", "batch_test") { changeset };
             using (var client = new HttpClient())
             {
                 var answer = await client.PostAsync(D365Save.Url("$batch"), batch);
                 var responses = await JsonHttpClient.ReadHttpContents(await answer.Content.ReadAsMultipartAsync());
-                Assert.Equal(new[] { 201, 404 }, responses.Select(r => (int)r.StatusCode));
+                Assert.Equal(new[] { 201, 204, 404 }, responses.Select(r => (int)r.StatusCode));
                 Assert.Contains(save.Company, await responses[0].Content.ReadAsStringAsync());
             }
         }

@@ -40,7 +40,7 @@ namespace AxIntegratorExtension.Tests
         [Fact]
         public void SalesOrderSavePatchesADifferentVariantDescription()
         {
-            Assert.Equal(new[] { "Oak swing door 40.25 x 12.50", "Glass pane" }, Order.Values("ReleasedProductVariants", "ProductDescription"));
+            Assert.Equal(new[] { "Oak swing door 40.25\" x 12.50\"", "Glass pane" }, Order.Values("ReleasedProductVariants", "ProductDescription"));
         }
 
         [Fact]
@@ -149,7 +149,7 @@ namespace AxIntegratorExtension.Tests
         public void AVariantDescriptionEqualToTheStoredOneIsNotPatched()
         {
             var save = new D365Save().Seed("ReleasedProductVariants");
-            JsonHttpClient.PostData(D365Save.Url("ReleasedProductVariants"), "{\"dataAreaId\":\"" + save.Company + "\",\"ProductVariantNumber\":\"V-0001\",\"ProductDescription\":\"Oak swing door 40.25 x 12.50\"}", "Bearer test", out _);
+            JsonHttpClient.PostData(D365Save.Url("ReleasedProductVariants"), "{\"dataAreaId\":\"" + save.Company + "\",\"ProductVariantNumber\":\"V-0001\",\"ProductDescription\":\"Oak swing door 40.25\\\" x 12.50\\\"\"}", "Bearer test", out _);
             save.Run();
             const string patched = "UPDATE VARIANT DESCRIPTION create call response";
             Assert.Contains(patched, Order.Log);

@@ -39,7 +39,7 @@ namespace AxIntegratorExtension.Models
                 string propValue = xelem?.Value.ToString() ?? string.Empty;
                 if ((!string.IsNullOrWhiteSpace(propId)) && (!string.IsNullOrWhiteSpace(propValue)))
                 {
-                    variantDescriptProperties.Add(new VarDescConfigProperty(propId, propValue.Replace("\"", "\\\"")));
+                    variantDescriptProperties.Add(new VarDescConfigProperty(propId, propValue));
                 }
             }
 
