@@ -12,6 +12,7 @@ namespace AxIntegratorExtension
     using System.Xml.XPath;
     using System.Net.Http;
     using System.Linq;
+    using System.Globalization;
     using Newtonsoft.Json.Linq;
     using AxIntegratorExtension.Models;
     using Experlogix.Core.Utility;
@@ -483,7 +484,7 @@ namespace AxIntegratorExtension
 
                 string dataJson = "{\"OrderNumber\":" + JsonText(_Salesid) + "," +
                                        "\"OrderLineNumber\":" + _SOLineNumber.ToString() + "," +
-                                       "\"LineNumber\":" + _SOLineNumber.ToString() + "," + 
+                                       "\"LineNumber\":" + 1.ToString() + "," + 
                                        "\"SubLineNumber\":" + i.ToString() + "," +
                                        "\"DoorId\":" + JsonText(_doorIdVal.DoorIdVal) + "," +
                                        "\"SubLineQuantity\":" + _doorIdVal.DoorIdQty.ToString() + "," +
@@ -538,7 +539,7 @@ namespace AxIntegratorExtension
                                     "\"SalesOrder\":" + JsonText(_cnfgTableLine.SalesOrderId) + "," +
                                     "\"Level\":" + JsonText(_cnfgTableLine.BomLevel.ToString()) + "," +
                                     "\"ShippingSiteId\":" + JsonText(_cnfgTableLine.SiteId) + "," +
-                                    "\"Quantity\":" + _cnfgTableLine.Quantity.ToString() + "," +
+                                    "\"Quantity\":" + Convert.ToString(_cnfgTableLine.Quantity, CultureInfo.InvariantCulture) + "," +
                                     "\"Review\":" + JsonText(_cnfgTableLine.Review) + "," +
                                     "\"Cost\":\"" + "Yes" + "\"," +
                                     "\"UTCTimestamp\":" + JsonText(hJdate) + "," +
@@ -870,6 +871,7 @@ namespace AxIntegratorExtension
                             string uri = baseURL + dataEntityName + "(dataAreaId='" + ODataText(this.CompanyName) + "',ProductMasterNumber='" + ODataText(productMasterNumber) + "',ProductConfigurationId='" + ODataText(productConfigurationId) + "',ProductSizeId='',ProductColorId='',ProductStyleId='')?cross-company=true";
 
                             string dataJson = "{\"ProductDescription\":" + JsonText(s.VariantDescriptionVal) + "}";
+                            httpContents.Clear();
                             httpContents.Add(JsonHttpClient.CreateHttpMessageContent(new HttpMethod("PATCH"), uri, v.x, dataJson));
 
                             try
@@ -1002,7 +1004,7 @@ namespace AxIntegratorExtension
 
             _cutListCats.ForEach(cl =>
             {
-                if (!string.IsNullOrWhiteSpace(cl.ParentItemId) && !string.IsNullOrWhiteSpace(cl.ParentItemId))
+                if (!string.IsNullOrWhiteSpace(cl.ParentItemId) && !string.IsNullOrWhiteSpace(cl.ItemId))
                 {
                     Log.WriteDiagIf(2, "SalesId = " + cl.SalesId + ", ItemId = " + cl.ParentItemId );
 
@@ -1016,13 +1018,13 @@ namespace AxIntegratorExtension
                                             "\"HorizontalRightEnd\": " + JsonText(cl.HorRightEnd) + "," +
                                             "\"Elevation\": " + JsonText(cl.Elevation) + "," +
                                             "\"Handing\": " + JsonText(cl.Handing) + "," +
-                                            "\"Length\": " + cl.Lenght.ToString() + "," +
+                                            "\"Length\": " + Convert.ToString(cl.Lenght, CultureInfo.InvariantCulture) + "," +
                                             "\"Position\": " + JsonText(cl.Position) + "," +
                                             "\"SalesId\": " + JsonText(cl.SalesId) + "," +
                                             "\"Description\": " + JsonText(cl.Description) + "," +
                                             "\"ItemId\": " + JsonText(cl.ItemId) + "," +
-                                            "\"Qty\": " + cl.Qty.ToString() + "," +
-                                            "\"BomYield\": " + cl.BomYield.ToString() + "}";
+                                            "\"Qty\": " + Convert.ToString(cl.Qty, CultureInfo.InvariantCulture) + "," +
+                                            "\"BomYield\": " + Convert.ToString(cl.BomYield, CultureInfo.InvariantCulture) + "}";
 
 
                     changesetContentInsert.Add(JsonHttpClient.CreateHttpMessageContent(HttpMethod.Post, baseURL + dataEntityName, i, dataJson));
@@ -1067,6 +1069,7 @@ namespace AxIntegratorExtension
             }
             catch
             {
+                textResponse = string.Empty;
                 Log.WriteDiagIf(1, "Could not parse json for product variant number.");
             }
 

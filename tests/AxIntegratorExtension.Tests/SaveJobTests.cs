@@ -1,8 +1,10 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Experlogix.MPC.Common;
 using Experlogix.MPC.Common.Integration;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace AxIntegratorExtension.Tests
@@ -38,6 +40,19 @@ namespace AxIntegratorExtension.Tests
         }
 
         [Fact]
+        public void SublinesOfASalesLineOtherThanTheFirstReferToItsLineDetail()
+        {
+            var save = new D365Save().Seed("ExpSalesOrderLines");
+            var line = JObject.Parse(save.Example("records.json"))["ExpSalesOrderLines"][0];
+            line["SalesOrderLineNumber"] = 2;
+            JsonHttpClient.PostData(D365Save.Url("ExpSalesOrderLines"), line.ToString(), "Bearer test", out _);
+            save.Run();
+            string Keys(JObject r) => r["OrderLineNumber"] + ":" + r["LineNumber"];
+            Assert.Contains("2:1", save.Get("TargetLineDetails").Select(Keys));
+            Assert.Equal(new[] { "2:1", "2:1" }, save.Get("TargetSubLines").Select(Keys));
+        }
+
+        [Fact]
         public void SalesOrderSavePatchesADifferentVariantDescription()
         {
             Assert.Equal(new[] { "Oak swing door 40.25\" x 12.50\"", "Glass pane" }, Order.Values("ReleasedProductVariants", "ProductDescription"));
@@ -70,6 +85,25 @@ namespace AxIntegratorExtension.Tests
         public void SalesOrderSaveWritesTheConfigTableRows()
         {
             Assert.Equal(new[] { Order.Item + ":0", "GLASS-10:1" }, Order.Get("AGNSalesConfigurators").Select(r => r["ItemNumber"] + ":" + r["Level"]));
+        }
+
+        [Fact]
+        public void DecimalQuantitiesAndLengthsAreReadAndWrittenAlikeUnderACommaCulture()
+        {
+            var save = new D365Save().Seed();
+            save.Xml = save.Xml.Replace("<property id=\"CostQuantity\">2</property>", "<property id=\"CostQuantity\">2.5</property>");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                save.Run();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(new[] { "1", "2.5" }, save.Values("AGNSalesConfigurators", "Quantity"));
+            Assert.Equal(new[] { "12.5" }, save.Values("SalesLineMaterialCutLists", "Length"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Linq;
+using System.Globalization;
 using Experlogix.Common.Utility;
 using System.Security.Cryptography.X509Certificates;
 
@@ -38,7 +39,7 @@ namespace AxIntegratorExtension.Models
             WarehouseId = properties?.FirstOrDefault(o => o.ExpPropId == "ShippingWarehouseId")?.ExpPropValue ?? string.Empty;
             BomLevel = Convert.ToInt32(properties?.FirstOrDefault(o => o.ExpPropId == "BomLevel")?.ExpPropValue);
             Review = properties?.FirstOrDefault(o => o.ExpPropId == "Review")?.ExpPropValue ?? string.Empty;
-            Quantity = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "CostQuantity")?.ExpPropValue);
+            Quantity = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "CostQuantity")?.ExpPropValue, CultureInfo.InvariantCulture);
             SalesOrderId = _salesOrderId;
         }        
     }

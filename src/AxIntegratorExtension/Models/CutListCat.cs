@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Linq;
+using System.Globalization;
 using Experlogix.Common.Utility;
 using System.Security.Cryptography.X509Certificates;
 namespace AxIntegratorExtension.Models
@@ -46,12 +47,12 @@ namespace AxIntegratorExtension.Models
             Position = properties?.FirstOrDefault(o => o.ExpPropId == "ExtLocation")?.ExpPropValue ?? string.Empty;
             HorLeftEnd = properties?.FirstOrDefault(o => o.ExpPropId == "HorLeftCut")?.ExpPropValue ?? string.Empty;
             HorRightEnd = properties?.FirstOrDefault(o => o.ExpPropId == "HorRightCut")?.ExpPropValue ?? string.Empty;
-            Lenght = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "CutLength")?.ExpPropValue);
+            Lenght = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "CutLength")?.ExpPropValue, CultureInfo.InvariantCulture);
             ParentItemId = properties?.FirstOrDefault(o => o.ExpPropId == "Parent_ItemNo")?.ExpPropValue ?? string.Empty;
             Elevation = properties?.FirstOrDefault(o => o.ExpPropId == "Parent_ConfigId")?.ExpPropValue ?? string.Empty;
-            Qty = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "SalesQty")?.ExpPropValue);
+            Qty = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "SalesQty")?.ExpPropValue, CultureInfo.InvariantCulture);
             Handing = properties?.FirstOrDefault(o => o.ExpPropId == "Handing")?.ExpPropValue ?? string.Empty;
-            BomYield = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "BomYield")?.ExpPropValue);
+            BomYield = Convert.ToDouble(properties?.FirstOrDefault(o => o.ExpPropId == "BomYield")?.ExpPropValue, CultureInfo.InvariantCulture);
         }        
     }
 }
