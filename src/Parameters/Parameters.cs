@@ -12,7 +12,6 @@ namespace AxIntegratorExtension.Parameters
         /// </summary>
         public static string GetAppSetting(string configKey)
         {
-            var configSettings = "";
             var configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "AxIntegratorExtension.dll.config");
             string valueFetched;
 
@@ -24,9 +23,7 @@ namespace AxIntegratorExtension.Parameters
                 valueFetched = xdAttr.Attribute("value").Value;
             }
 
-            configSettings = valueFetched;
-
-            return configSettings;
+            return valueFetched;
         }
 
         /// <summary>
